@@ -1,0 +1,20 @@
+using System;
+using System.Runtime.Serialization;
+using System.ServiceModel;
+
+namespace SvcPckDeliveryFileTrans
+{
+    [DataContract(Name="FinishBundleResp",Namespace="http://tempuri.org/PrepUpResp")]
+    public class FinishBundleResponse
+    {
+
+        /// <summary>
+        /// Wire name is "Success" regardless of the property spelling; an absent value deserializes
+        /// as false.
+        /// </summary>
+        [DataMember(Name="Success",IsRequired=false)]
+        public Boolean Succcess { get; set; }
+
+
+    }
+}

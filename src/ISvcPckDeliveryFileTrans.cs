@@ -15,28 +15,28 @@ namespace SvcPckDeliveryFileTrans {
         /// method name, so renaming any operation or parameter changes the wire format.
         /// </summary>
         [System.ServiceModel.OperationContractAttribute()]
-        SvcPckDeliveryFileTrans.PrepareToUploadFileResponse PrepareToUploadFile(string md5FileHash, string fileName);
+        global::SvcPckDeliveryFileTrans.PrepareToUploadFileResponse PrepareToUploadFile(string md5FileHash, string fileName);
         
         [System.ServiceModel.OperationContractAttribute()]
-        SvcPckDeliveryFileTrans.UploadFileChunkResponse UploadFileChunk(string internalHash, int chunkIndex, byte[] chunkData, int dataSize);
+        global::SvcPckDeliveryFileTrans.UploadFileChunkResponse UploadFileChunk(string internalHash, int chunkIndex, byte[] chunkData, int dataSize);
         
         [System.ServiceModel.OperationContractAttribute()]
-        SvcPckDeliveryFileTrans.ConfirmUploadResponse ConfirmUpload(string internalHash, string fileName);
+        global::SvcPckDeliveryFileTrans.ConfirmUploadResponse ConfirmUpload(string internalHash, string fileName);
         
         [System.ServiceModel.OperationContractAttribute()]
-        SvcPckDeliveryFileTrans.SubmitProcedureResponse SubmitProcedure(string entityXML);
+        global::SvcPckDeliveryFileTrans.SubmitProcedureResponse SubmitProcedure(string entityXML);
         
         [System.ServiceModel.OperationContractAttribute()]
-        SvcPckDeliveryFileTrans.SubmitProcedureResponse SubmitProcedureEnvelope(string entityXML, string contractNoticeUID);
+        global::SvcPckDeliveryFileTrans.SubmitProcedureResponse SubmitProcedureEnvelope(string entityXML, string contractNoticeUID);
         
         [System.ServiceModel.OperationContractAttribute()]
-        SvcPckDeliveryFileTrans.SubmitProcedureResponse SubmitProcedureWithoutValidation(string entityXML);
+        global::SvcPckDeliveryFileTrans.SubmitProcedureResponse SubmitProcedureWithoutValidation(string entityXML);
         
         [System.ServiceModel.OperationContractAttribute()]
-        SvcPckDeliveryFileTrans.SubmitProcedureResponse SubmitFenlalioPackage(string entityXML);
+        global::SvcPckDeliveryFileTrans.SubmitProcedureResponse SubmitFenlalioPackage(string entityXML);
         
         [System.ServiceModel.OperationContractAttribute()]
-        SvcPckDeliveryFileTrans.FinishBundleResponse FinishBundle(string bundle);
+        global::SvcPckDeliveryFileTrans.FinishBundleResponse FinishBundle(string bundle);
         
         /// <summary>
         /// Not marked IsOneWay, so callers still wait for an empty reply and receive faults.

@@ -19,7 +19,7 @@ using Vortal.CommonLibrary.BusinessTransactions;
 
 using Vortal.Receiver.Entities;
 using Vortal.Receiver.Entities.Bid;
-using Vortal.Receiver.Entities.Tsaproxy;
+using Fenlalio.Receiver.Entities.Tsaproxy;
 using Vortal.Receiver.Entities.Helpers;
 using Vortal.Receiver.Entities.Core;
 
@@ -298,7 +298,7 @@ namespace SvcPckDeliveryFileTrans
 			return response;
 		}
 
-		public SubmitProcedureResponse SubmitVortalPackage(string entityXML)
+		public SubmitProcedureResponse SubmitFenlalioPackage(string entityXML)
 		{
 			SubmitProcedureResponse response = new SubmitProcedureResponse();
 
@@ -461,7 +461,7 @@ namespace SvcPckDeliveryFileTrans
 
         public SubmitProcedureResponse SubmitProcedureWithoutValidation(string entityXML)
         {
-			return SubmitVortalPackage(entityXML);
+			return SubmitFenlalioPackage(entityXML);
         }
 
         public SubmitProcedureResponse SubmitProcedure(string entityXML, bool validateProcedureInfo, string contractNoticeUID)
@@ -663,7 +663,7 @@ namespace SvcPckDeliveryFileTrans
 
 					string artifactsPath = null;
 					//make timestamp
-					result = TSAHelper.GenerateRFC3161TimeStamp(hashData, TsaDataTypeEnum.SHA256, providerName, out artifactsPath);
+					result = TSAHelper.GenerateRFC3161TimeStamp(hashData, TsaDataTypeEnum.SHA1, providerName, out artifactsPath);
 				}
 				catch (Exception e)
 				{

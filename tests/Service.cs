@@ -53,6 +53,14 @@ public class Service : IDisposable
 		return xml.ToString();
 	}
 
+	/// <summary>The chunk of the content at that index, ChunkSize bytes or what is left.</summary>
+	public static byte[] Chunk(byte[] content, int index)
+	{
+		byte[] chunk = new byte[Math.Min(ChunkSize, content.Length - index * ChunkSize)];
+		Array.Copy(content, index * ChunkSize, chunk, 0, chunk.Length);
+		return chunk;
+	}
+
 	/// <summary>Uploads the content in chunks under a new file name and confirms it; returns its internal hash.</summary>
 	public string Upload(string content)
 	{
@@ -61,10 +69,8 @@ public class Service : IDisposable
 		string hash = Client.PrepareToUploadFile(Md5(bytes), name).InternalHash;
 		for (int index = 0; index * ChunkSize < bytes.Length; index++)
 		{
-			int size = Math.Min(ChunkSize, bytes.Length - index * ChunkSize);
-			byte[] chunk = new byte[size];
-			Array.Copy(bytes, index * ChunkSize, chunk, 0, size);
-			Assert.True(Client.UploadFileChunk(hash, index, chunk, size).Success);
+			byte[] chunk = Chunk(bytes, index);
+			Assert.True(Client.UploadFileChunk(hash, index, chunk, chunk.Length).Success);
 		}
 		Assert.True(Client.ConfirmUpload(hash, name).Confirmed);
 		return hash;

@@ -30,10 +30,8 @@ public class UploadTests
 
 		for (int index = 0; index < 3; index++)
 		{
-			int size = Math.Min(Service.ChunkSize, content.Length - index * Service.ChunkSize);
-			byte[] chunk = new byte[size];
-			Array.Copy(content, index * Service.ChunkSize, chunk, 0, size);
-			Assert.True(service.Client.UploadFileChunk(hash, index, chunk, size).Success);
+			byte[] chunk = Service.Chunk(content, index);
+			Assert.True(service.Client.UploadFileChunk(hash, index, chunk, chunk.Length).Success);
 			Assert.Equal(index + 1, service.Client.PrepareToUploadFile(md5, name).NextChunkIndex);
 		}
 

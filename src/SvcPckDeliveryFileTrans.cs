@@ -227,7 +227,7 @@ namespace SvcPckDeliveryFileTrans
 						response = new ConfirmUploadResponse
 						{
 							Confirmed = true,
-							FileInternalHash = FileFactory.GetMd5HashFromFile(fileRepo)
+							FileInternalHash = internalHash
 						};
 					}
 					else

@@ -41,7 +41,9 @@ public class UploadTests
 		Assert.Equal(content, File.ReadAllBytes(Service.Path("Repository", hash)));
 		Assert.False(File.Exists(Service.Path("MagicBucket", hash)));
 		Assert.Equal(-1, service.Client.PrepareToUploadFile(md5, name).NextChunkIndex);
-		Assert.True(service.Client.ConfirmUpload(hash, name).Confirmed);
+		ConfirmUploadResponse again = service.Client.ConfirmUpload(hash, name);
+		Assert.True(again.Confirmed);
+		Assert.Equal(hash, again.FileInternalHash);
 
 		string log = Service.Log();
 		Assert.Contains(name + ":" + md5 + " : PrepareToUploadFile", log);

@@ -401,8 +401,8 @@ namespace SvcPckDeliveryFileTrans
 					}
 				}
 				EntitiesHelper.EnqueueBundle(bundleId);
+				response.Succcess = true;
 			}
-			response.Succcess = true;
 			return response;
 		}
 

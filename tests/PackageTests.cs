@@ -90,6 +90,7 @@ public class PackageTests
 		Assert.False(service.Client.FinishBundle("bundle:" + bundle + ";A").Succcess);
 		Assert.False(service.Client.FinishBundle("bundle:" + bundle + ";A;C").Succcess);
 		Assert.False(service.Client.FinishBundle("bundle").Succcess);
+		Assert.False(service.Client.FinishBundle("bundle:" + Guid.NewGuid() + ";A").Succcess);
 		string queue = Service.Path("Receiver", "bundle.queue");
 		Assert.False(File.Exists(queue) && File.ReadAllText(queue).Contains(bundle));
 	}

@@ -508,8 +508,11 @@ namespace SvcPckDeliveryFileTrans
 							else if(validateProcedureInfo)
 								response.Errors = EntitiesHelper.ValidateVortalReceiverRoles(entityReceiver);
 
-							ReceiverReceipt receipt = EntitiesHelper.SubmitProcedure(entityReceiver);
-							response.ReceiptXML = Vortal.CommonLibrary.Helpers.DeserializeObjects.SerializeObject(receipt);
+							if (((response.Errors.Count == 0) || (!validateProcedureInfo)))
+							{
+								ReceiverReceipt receipt = EntitiesHelper.SubmitProcedure(entityReceiver);
+								response.ReceiptXML = Vortal.CommonLibrary.Helpers.DeserializeObjects.SerializeObject(receipt);
+							}
 						}
 					}
 

@@ -55,12 +55,14 @@ public class ProcedureTests
 	[InlineData("reference", "ProcedureReference is required.")]
 	[InlineData("document", "is not in the repository.")]
 	[InlineData("deadline", "ProposalDeadline has passed.")]
+	[InlineData("roles", "At least one role is required.")]
 	public void InvalidEnvelopeGetsErrorAndNoReceipt(string fault, string error)
 	{
 		VortalReceiverEnvelope envelope = Envelope();
 		if (fault == "reference") envelope.ProcedureReference = null;
 		if (fault == "document") envelope.Documents.Add("missing");
 		if (fault == "deadline") envelope.ProposalDeadline = DateTime.UtcNow.AddDays(-1);
+		if (fault == "roles") envelope.Roles.Clear();
 
 		SubmitProcedureResponse response = service.Client.SubmitProcedure(Upload(envelope));
 		Assert.Contains(response.Errors, message => message.EndsWith(error));

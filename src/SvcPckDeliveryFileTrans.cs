@@ -518,7 +518,7 @@ namespace SvcPckDeliveryFileTrans
 
 					if (response.Errors.Count != 0)
                     {
-						Logger.Write("Errors found: " + response.Errors, logCategory);
+						Logger.Write("Errors found: " + String.Join("; ", response.Errors), logCategory);
 					}
 				}
 				catch (Exception e)
@@ -587,7 +587,7 @@ namespace SvcPckDeliveryFileTrans
 
 					if (response.Errors.Count != 0)
 					{
-						Logger.Write("Errors found: " + response.Errors, logCategory);
+						Logger.Write("Errors found: " + String.Join("; ", response.Errors), logCategory);
 					}
 				}
 				catch (Exception e)

@@ -139,7 +139,7 @@ namespace SvcPckDeliveryFileTrans
 				return response;
 			}
 
-			file = file = new FileInfo(bucketPath);
+			file = new FileInfo(bucketPath);
 			if (!file.Exists)
 			{
 				response.Error = UploadFileChunkResponse.ErrorType.FileNotFound;
@@ -237,7 +237,7 @@ namespace SvcPckDeliveryFileTrans
 						fileRepo.Delete();
 						response = new ConfirmUploadResponse
 						{
-							Confirmed = (false),
+							Confirmed = false,
 							Error = ConfirmUploadResponse.ConfirmErrorType.FileNotFound
 						};
 					}
@@ -252,7 +252,7 @@ namespace SvcPckDeliveryFileTrans
 						fileBucket.Delete();
 						response = new ConfirmUploadResponse
 						{
-							Confirmed = (false),
+							Confirmed = false,
 							Error = ConfirmUploadResponse.ConfirmErrorType.InvalidHash
 						};
 					}
@@ -262,7 +262,7 @@ namespace SvcPckDeliveryFileTrans
 						FileFactory.MoveFileFromBucketToRepository(internalHash);
 						response = new ConfirmUploadResponse
 						{
-							Confirmed = (true),
+							Confirmed = true,
 							FileInternalHash = internalHash
 						};
 					}
@@ -273,7 +273,7 @@ namespace SvcPckDeliveryFileTrans
 			{
 				response = new ConfirmUploadResponse
 				{
-					Confirmed = (false),
+					Confirmed = false,
 					Error = ConfirmUploadResponse.ConfirmErrorType.Unspecified
 				};
 			}

@@ -9,11 +9,11 @@ namespace SvcPckDeliveryFileTrans
     {
 
         /// <summary>
-        /// Wire name is "Success" regardless of the property spelling; an absent value deserializes
+        /// Wire name is "Success"; an absent value deserializes
         /// as false.
         /// </summary>
         [DataMember(Name="Success",IsRequired=false)]
-        public Boolean Succcess { get; set; }
+        public Boolean Success { get; set; }
 
 
     }

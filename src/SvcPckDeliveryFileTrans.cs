@@ -348,7 +348,7 @@ namespace SvcPckDeliveryFileTrans
 			string bundleId = ParseBundleContentData(contentData, proposals);
 			if (String.IsNullOrEmpty(bundleId))
 			{
-				response.Succcess = false;
+				response.Success = false;
 				return response;
 			}
 			DirectoryInfo bundleDir = FileFactory.GetBundlePartDirectory(bundleId);
@@ -358,7 +358,7 @@ namespace SvcPckDeliveryFileTrans
 			{
 				if (!ValidateBundle(bundleDir, proposals))
 				{
-					response.Succcess = false;
+					response.Success = false;
 					return response;
 				}
 				foreach (FileInfo f in bundleDir.EnumerateFiles())
@@ -394,14 +394,14 @@ namespace SvcPckDeliveryFileTrans
 						}
 						else
 						{
-							response.Succcess = false;
+							response.Success = false;
 							return response;
 						}
 
 					}
 				}
 				EntitiesHelper.EnqueueBundle(bundleId);
-				response.Succcess = true;
+				response.Success = true;
 			}
 			return response;
 		}

@@ -74,7 +74,7 @@ public class PackageTests
 		Assert.Equal(new[] { "A:" + first, "B:" + second }, File.ReadAllLines(Service.Path("Receiver", "bundles", bundle, "bundle.manifest")));
 		Assert.False(File.Exists(Service.Path("Receiver", "packages", first + ".xml")));
 
-		Assert.True(service.Client.FinishBundle("bundle:" + bundle + ";A;B").Succcess);
+		Assert.True(service.Client.FinishBundle("bundle:" + bundle + ";A;B").Success);
 		foreach (string code in new[] { first, second })
 			Assert.Equal(code, BaseEntityDeserializer.DeserializeFromXml<VortalReceipt>(File.ReadAllText(Service.Path("Receiver", "bundleReceipts", bundle, code + ".xml"))).ReceiptCode);
 		Assert.Contains(bundle, File.ReadAllLines(Service.Path("Receiver", "bundle.queue")));
@@ -87,10 +87,10 @@ public class PackageTests
 		service.Client.SubmitFenlalioPackage(Upload("A", bundle));
 		service.Client.SubmitFenlalioPackage(Upload("B", bundle));
 
-		Assert.False(service.Client.FinishBundle("bundle:" + bundle + ";A").Succcess);
-		Assert.False(service.Client.FinishBundle("bundle:" + bundle + ";A;C").Succcess);
-		Assert.False(service.Client.FinishBundle("bundle").Succcess);
-		Assert.False(service.Client.FinishBundle("bundle:" + Guid.NewGuid() + ";A").Succcess);
+		Assert.False(service.Client.FinishBundle("bundle:" + bundle + ";A").Success);
+		Assert.False(service.Client.FinishBundle("bundle:" + bundle + ";A;C").Success);
+		Assert.False(service.Client.FinishBundle("bundle").Success);
+		Assert.False(service.Client.FinishBundle("bundle:" + Guid.NewGuid() + ";A").Success);
 		string queue = Service.Path("Receiver", "bundle.queue");
 		Assert.False(File.Exists(queue) && File.ReadAllText(queue).Contains(bundle));
 	}

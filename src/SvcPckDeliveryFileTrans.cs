@@ -324,9 +324,8 @@ namespace SvcPckDeliveryFileTrans
 
 				if (response.ReceiptXML.Length > MaxContentDataSize)
 				{
-					Guid g = Guid.NewGuid();
 					NextWay.Archive.Client.ClientArchive ArchClient = new NextWay.Archive.Client.ClientArchive();
-					response.ArchiveIdentifier = ArchClient.StoreNIEData("CommunicationServiceItem." + g.ToString(), response.ReceiptXML);
+					response.ArchiveIdentifier = ArchClient.StoreNIEData("CommunicationServiceItem." + Guid.NewGuid().ToString(), response.ReceiptXML);
 					response.ReceiptXML = null;
 				}
 
@@ -752,8 +751,7 @@ namespace SvcPckDeliveryFileTrans
 			string[] tokens = contentData.Split(':');
 			if (tokens != null && tokens.Length == 2)
 			{
-				string propInfoSplited = tokens[1];
-				string[] propInfo = propInfoSplited.Split(';');
+				string[] propInfo = tokens[1].Split(';');
 				if (propInfo != null && propInfo.Length > 1)
 				{
 					bundleData = propInfo[0];
